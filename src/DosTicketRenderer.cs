@@ -90,7 +90,7 @@ internal static class DosTicketRenderer
     /// Build the JiraIssueRequest for POST to /rest/api/3/issue: project,
     /// issue type id, summary (plain text), description (ADF) and custom fields.
     /// </summary>
-    public static JiraIssueRequest BuildJiraRequest(TicketInputs i, string accountId)
+    public static JiraIssueRequest BuildJiraRequest(TicketInputs i, string? accountId)
     {
         // The middle tuple element is the issue type id that is sent to Jira. The display name is
         // used only by the markdown render.
@@ -137,7 +137,7 @@ internal static class DosTicketRenderer
         }
 
         // The app slug and release tag fields are always sent.
-        var customFields = new Dictionary<string, object?>
+        var customFields = new Dictionary<string, object>
         {
             ["customfield_11067"] = i.AppSlug,
             ["customfield_11220"] = i.ReleaseTag.Name,
@@ -150,10 +150,10 @@ internal static class DosTicketRenderer
         // preview and the posted ticket read the same.
         return new JiraIssueRequest(
             ProjectKey: "DOS",
-            IssueType: issueTypeId,
+            IssueTypeId: issueTypeId,
             Summary: summary,
             Description: AdfBuilder.Doc(content.ToArray()),
-            ReporterAccountId: accountId,
+            AssigneeAccountId: accountId,
             CustomFields: customFields);
     }
 
@@ -162,7 +162,7 @@ internal static class DosTicketRenderer
     /// ArgumentException. The switch is the single place that ties each environment to an issue
     /// type, an id and a deployment-type label.
     /// </summary>
-    private static (string issueType, string fieldIdCode, string envValue) MapEnv(string env) => env switch
+    internal static (string issueType, string fieldIdCode, string envValue) MapEnv(string env) => env switch
     {
         "test"     => ("SCM Test Deployment",     "10158", "Database and DevOps"),
         "prod"     => ("SCM Production Deployment", "10159", "Database and Atos"),

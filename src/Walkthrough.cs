@@ -9,7 +9,7 @@ namespace Tea.Deploy.Cli;
 /// </summary>
 internal static class Walkthrough
 {
-    private const string JenkinsBaseUrl = "http://jenkins.example:8080";
+    internal static string JenkinsBaseUrl => ClientHttp.BaseUrlFromEnv("JENKINS_URL", "http://jenkins.example:8080");
     private const string CreateTagJob = "Create Tag (Git) MultiApps";
 
     public static async Task<int> RunAsync(WalkthroughOptions opt)
@@ -398,18 +398,18 @@ internal static class Walkthrough
 
             // ── Step 11: render ticket ──────────────────────────────────
             var inputs = new DosTicketRenderer.TicketInputs(
-                Slug: slug,
+                AppSlug: slug,
                 Environment: envChoice,
                 ReleaseTag: releaseTag,
-                CurrentTest: state.Test,
-                CurrentProd: state.Prod,
-                CurrentTraining: state.Training,
-                TargetDate: date,
-                DeltaFiles: deltaFiles,
-                DosContact: null,
+                CurrentTestTag: state.Test,
+                CurrentProdTag: state.Prod,
+                CurrentTrainingTag: state.Training,
+                DeploymentDate: date,
+                DatabaseInstructions: deltaFiles,
+                DevOpsInstructions: null,
                 ContactPhone: appOverride.ContactPhone ?? "",
                 BusinessContact: appOverride.BusinessContact ?? "",
-                Notes: []);
+                RelatedJiraTickets: []);
 
             var markdown = DosTicketRenderer.Render(inputs);
 
