@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Tea.Deploy.Cli;
@@ -27,6 +28,14 @@ internal static class ClientHttp
     {
         using var resp = await http.GetAsync(url, ct);
         if (notFoundIsNull && resp.StatusCode == HttpStatusCode.NotFound) return null;
+        return await ReadJsonAsync(resp, ct);
+    }
+
+    /// <summary>Posts the value as JSON with a Content-Length, and returns the parsed answer.</summary>
+    public static async Task<JsonNode?> PostJsonAsync(HttpClient http, string url, object value, CancellationToken ct)
+    {
+        using var content = new StringContent(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
+        using var resp = await http.PostAsync(url, content, ct);
         return await ReadJsonAsync(resp, ct);
     }
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
 namespace Tea.Deploy.Cli;
@@ -30,8 +29,7 @@ internal sealed class JiraClient : IJiraTicketClient, IJiraStateClient
         if (req.AssigneeAccountId is not null) fields["assignee"] = new { accountId = req.AssigneeAccountId };
         foreach (var (key, value) in req.CustomFields) fields[key] = value;
 
-        using var resp = await _http.PostAsJsonAsync($"{_baseUrl}/rest/api/3/issue", new { fields }, ct);
-        var created = await ClientHttp.ReadJsonAsync(resp, ct);
+        var created = await ClientHttp.PostJsonAsync(_http, $"{_baseUrl}/rest/api/3/issue", new { fields }, ct);
         return new JiraCreatedTicket((string)created!["key"]!, (string?)created["self"] ?? "");
     }
 
@@ -39,13 +37,12 @@ internal sealed class JiraClient : IJiraTicketClient, IJiraStateClient
     public async Task LinkIssuesAsync(string fromKey, string toKey, string linkType = "relates to", CancellationToken ct = default)
     {
         var name = string.Equals(linkType, "relates to", StringComparison.OrdinalIgnoreCase) ? "Relates" : linkType;
-        using var resp = await _http.PostAsJsonAsync($"{_baseUrl}/rest/api/3/issueLink", new
+        await ClientHttp.PostJsonAsync(_http, $"{_baseUrl}/rest/api/3/issueLink", new
         {
             type = new { name },
             inwardIssue = new { key = fromKey },
             outwardIssue = new { key = toKey },
         }, ct);
-        resp.EnsureSuccessStatusCode();
     }
 
     /// <summary>Per environment, the release tag of the newest DOS ticket of its issue type for this app.</summary>

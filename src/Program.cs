@@ -10,7 +10,9 @@ internal static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        var console = AnsiConsole.Console;
+        // Spectre's default enrichers take a JENKINS_URL variable for a CI run and turn prompts off,
+        // but here JENKINS_URL is this tool's own setting.
+        var console = AnsiConsole.Create(new AnsiConsoleSettings { Enrichment = new ProfileEnrichment { UseDefaultEnrichers = false } });
         var envConfigPath = Environment.GetEnvironmentVariable("TEA_DEPLOY_CONFIG") is { Length: > 0 } overridePath
             ? overridePath
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "tea.env.json");

@@ -20,12 +20,12 @@ internal sealed class ReleaseState
     /// The alias gives the hyphenated key the release file uses; the property name alone would not
     /// match it.
     /// </summary>
-    [YamlMember(Alias = "test-ticket")]
+    [YamlMember(Alias = "test-ticket", ApplyNamingConventions = false)]
     public string? TestTicket { get; set; }
 
-    [YamlMember(Alias = "prod-ticket")]
+    [YamlMember(Alias = "prod-ticket", ApplyNamingConventions = false)]
     public string? ProdTicket { get; set; }
 
-    [YamlMember(Alias = "training-ticket")]
+    [YamlMember(Alias = "training-ticket", ApplyNamingConventions = false)]
     public string? TrainingTicket { get; set; }
 }
