@@ -6,6 +6,26 @@ namespace Tea.Deploy.Cli.Tests;
 public class CommandTests
 {
     [Fact]
+    public async Task Program_prints_the_help_and_the_version()
+    {
+        var original = System.Console.Out;
+        var writer = new StringWriter();
+        System.Console.SetOut(writer);
+        try
+        {
+            Assert.Equal(0, await Program.Main(["/?"]));
+            Assert.Equal(0, await Program.Main(["-v"]));
+        }
+        finally
+        {
+            System.Console.SetOut(original);
+        }
+
+        Assert.Contains("DEPLOY FLAGS", writer.ToString());
+        Assert.EndsWith($"tea-deploy {HelpText.ToolVersion}", writer.ToString().TrimEnd());
+    }
+
+    [Fact]
     public async Task Setup_writes_the_answers_keeps_other_keys_and_blank_secrets()
     {
         using var h = new Harness(credentials: false);
