@@ -10,13 +10,13 @@ credentials for that service, else 401. Standard library only.
 
     python3 stubs/server.py 8765
 """
-import base64, json, re, sys
+import base64, json, os, re, sys
 from datetime import datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, unquote, urlsplit
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 8765
-DATA = json.load(open(sys.argv[2] if len(sys.argv) > 2 else __file__.rsplit("/", 1)[0] + "/data.json"))
+DATA = json.load(open(sys.argv[2] if len(sys.argv) > 2 else os.path.join(os.path.dirname(os.path.abspath(__file__)), "data.json")))
 NOW = datetime.now(timezone.utc)
 WORKSPACE = "examplehub"
 
