@@ -59,10 +59,7 @@ internal static class CheckCommand
             catch (Exception ex)
             {
                 console.MarkupLine($"[red]FAIL[/] {service}");
-                foreach (var line in ConnectivityErrors.Describe(ex, service, url, requiresVpn).Split('\n'))
-                {
-                    console.MarkupLine("[red]" + Markup.Escape(line) + "[/]");
-                }
+                Walkthrough.PrintFriendly(console, ex, service, url, requiresVpn);
 
                 return false;
             }

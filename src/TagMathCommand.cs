@@ -75,10 +75,7 @@ internal static class TagMathCommand
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            foreach (var line in ConnectivityErrors.Describe(ex, "Bitbucket Cloud", BitbucketClient.BaseUrl).Split('\n'))
-            {
-                console.MarkupLine("[red]" + Markup.Escape(line) + "[/]");
-            }
+            Walkthrough.PrintFriendly(console, ex, "Bitbucket Cloud", BitbucketClient.BaseUrl, requiresVpn: false);
 
             return 1;
         }

@@ -765,7 +765,7 @@ internal static class Walkthrough
         });
     }
 
-    private static void PrintFriendly(IAnsiConsole console, Exception ex, string serviceName, string url, bool requiresVpn)
+    internal static void PrintFriendly(IAnsiConsole console, Exception ex, string serviceName, string url, bool requiresVpn)
     {
         var lines = ConnectivityErrors.Describe(ex, serviceName, url, requiresVpn).Split('\n');
         foreach (var line in lines)
