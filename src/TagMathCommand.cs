@@ -76,7 +76,6 @@ internal static class TagMathCommand
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             Walkthrough.PrintFriendly(console, ex, "Bitbucket Cloud", BitbucketClient.BaseUrl, requiresVpn: false);
-
             return 1;
         }
 
