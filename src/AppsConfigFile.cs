@@ -26,8 +26,7 @@ internal static class AppsConfigFile
     /// </summary>
     public static async Task<AppOverride> PromptForMissingAsync(IAnsiConsole console, AppsConfig config, string slug, string path)
     {
-        var existing = config.Overrides.TryGetValue(slug, out var found) ? found : null;
-        var ov = existing ?? new AppOverride();
+        var ov = config.Overrides.TryGetValue(slug, out var found) ? found : new AppOverride();
         var typed = false;
 
         string? Ask(string? current, string label)

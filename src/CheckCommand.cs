@@ -60,7 +60,6 @@ internal static class CheckCommand
             {
                 console.MarkupLine($"[red]FAIL[/] {service}");
                 Walkthrough.PrintFriendly(console, ex, service, url, requiresVpn);
-
                 return false;
             }
         }

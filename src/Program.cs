@@ -29,10 +29,10 @@ internal static class Program
             case "--setup":
                 return await SetupCommand.RunAsync(console, envConfigPath);
             case "--check":
-                return await CheckCommand.RunAsync(console, envConfigPath, DefaultBitbucket, JiraClientFor, JenkinsClientFor);
+                return await CheckCommand.RunAsync(console, envConfigPath, Walkthrough.DefaultBitbucketFactory, JiraClientFor, JenkinsClientFor);
             case "--tagmath":
                 return await TagMathCommand.RunAsync(console, envConfigPath, stateFilePath, DateTime.UtcNow,
-                    args.Contains("--no-jira-state"), DefaultBitbucket, JiraClientFor);
+                    args.Contains("--no-jira-state"), Walkthrough.DefaultBitbucketFactory, JiraClientFor);
         }
 
         // The values of --jenkins-job and --staging-share are taken out, because the walkthrough
@@ -61,8 +61,6 @@ internal static class Program
         };
         return await Walkthrough.RunAsync(stagingShare is null ? options : options with { ApplicationStagingShare = stagingShare });
     }
-
-    private static IBitbucketClient DefaultBitbucket(TeaEnvConfig env) => new BitbucketClient(env.JIRA_EMAIL, env.BB_PASS);
 
     /// <summary>Jira needs its base URL and API token; without them there is no Jira client.</summary>
     private static JiraClient? JiraClientFor(TeaEnvConfig env)

@@ -589,7 +589,7 @@ internal static class Walkthrough
         }
     }
 
-    private static IBitbucketClient DefaultBitbucketFactory(TeaEnvConfig env)
+    internal static IBitbucketClient DefaultBitbucketFactory(TeaEnvConfig env)
         => new BitbucketClient(env.JIRA_EMAIL, env.BB_PASS);
 
     /// <summary>
