@@ -345,7 +345,16 @@ internal static class Walkthrough
             // Auto-detect Jenkins build-parameter job name from JenkinsFile lastBuild
             if (jenkins is not null && string.IsNullOrWhiteSpace(appOverride.JenkinsJob) && string.IsNullOrWhiteSpace(appOverride.Jira))
             {
-                var discovered = await jenkins.FindJobForSlugAsync(slug);
+                string? discovered = null;
+                try
+                {
+                    discovered = await jenkins.FindJobForSlugAsync(slug);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+                {
+                    console.MarkupLine($"[yellow]Jenkins unreachable — {Markup.Escape(ex.Message)}[/]");
+                }
+
                 if (discovered is not null)
                 {
                     appOverride.JenkinsJob = discovered;
@@ -382,8 +391,8 @@ internal static class Walkthrough
             // and already listed in the staging share).
             var priorTag = envChoice switch
             {
-                "prod"     => state.Test,     // delta vs current test
-                "training" => state.Test,
+                "prod"     => state.Prod,     // delta vs current prod
+                "training" => state.Training,
                 _          => null,           // test: all files for this tag
             };
 
@@ -732,7 +741,17 @@ internal static class Walkthrough
             {
                 await Task.Delay(pollSeconds * 1000);
                 // The non-null assertion holds because a null build number returned earlier.
-                var status = await jenkins.PollBuildStatusAsync(CreateTagJob, buildNumber!.Value);
+                JenkinsBuildStatus status;
+                try
+                {
+                    status = await jenkins.PollBuildStatusAsync(CreateTagJob, buildNumber!.Value);
+                }
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+                {
+                    console.MarkupLine($"[red]Could not poll build #{buildNumber}:[/] {Markup.Escape(ex.Message)}");
+                    console.MarkupLine("[grey]Check Jenkins manually, then re-run.[/]");
+                    return;
+                }
 
                 // Any status other than Success, Failure or Aborted keeps the loop polling until
                 // maxPolls runs out.

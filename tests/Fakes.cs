@@ -23,10 +23,12 @@ internal sealed class FakeJenkins : IJenkinsClient
     public string? JobForSlug { get; set; }
     public List<(string Job, Dictionary<string, string> Parameters)> Triggered { get; } = [];
     public List<string> WorkspaceJobsAsked { get; } = [];
+    public HttpRequestException? Error { get; set; }   // thrown by every call but the trigger
 
     public Task<List<string>> GetWorkspaceDeltaFilesAsync(string jobName, string releaseTag, CancellationToken ct = default)
     {
         WorkspaceJobsAsked.Add(jobName);
+        if (Error is not null) throw Error;
         return Task.FromResult(Workspace.TryGetValue($"{jobName}|{releaseTag}", out var f) ? f : []);
     }
     public Task<JenkinsBuildInfo?> GetLatestBuildAsync(string jobName, CancellationToken ct = default) => Task.FromResult<JenkinsBuildInfo?>(null);
@@ -36,8 +38,9 @@ internal sealed class FakeJenkins : IJenkinsClient
         return Task.FromResult<int?>(7);
     }
     public Task<JenkinsBuildStatus> PollBuildStatusAsync(string jobName, int buildNumber, CancellationToken ct = default)
-        => Task.FromResult(JenkinsBuildStatus.Success);
-    public Task<string?> FindJobForSlugAsync(string slug, CancellationToken ct = default) => Task.FromResult(JobForSlug);
+        => Error is null ? Task.FromResult(JenkinsBuildStatus.Success) : Task.FromException<JenkinsBuildStatus>(Error);
+    public Task<string?> FindJobForSlugAsync(string slug, CancellationToken ct = default)
+        => Error is null ? Task.FromResult(JobForSlug) : Task.FromException<string?>(Error);
     public Task<List<string>> ListAllJobNamesAsync(CancellationToken ct = default) => Task.FromResult(new List<string> { "job" });
     public void Dispose() { }
 }

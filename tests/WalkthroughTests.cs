@@ -44,6 +44,18 @@ public class WalkthroughTests
     }
 
     [Fact]
+    public async Task A_network_error_while_polling_the_tag_build_is_reported_and_the_run_goes_on()
+    {
+        using var h = new Harness { Jenkins = new FakeJenkins { Error = new HttpRequestException("Connection refused") } };
+        h.Answer(Enter, DownArrow, Enter, Enter);
+
+        Assert.Equal(0, await Walkthrough.RunAsync(h.Options("spedcdrms") with { TriggerOnly = true }));
+
+        Assert.Contains("Could not poll build #7: Connection refused", h.Output);
+        Assert.Contains("--trigger-only: exiting", h.Output);
+    }
+
+    [Fact]
     public async Task No_trigger_skips_the_trigger_prompt()
     {
         using var h = new Harness { Jenkins = new FakeJenkins() };
@@ -70,6 +82,20 @@ public class WalkthroughTests
         Assert.DoesNotContain("jira:", apps);
         var ticket = File.ReadAllText(Path.Combine(h.Dir, "spedcdrms-test-Rel_8.43.6.5.md"));
         Assert.Contains("Delta files for Rel_8.43.6.5:\n- 001_audit.sql\n- 002_seed.sql", ticket);
+    }
+
+    [Fact]
+    public async Task Unreachable_jenkins_is_reported_and_the_staging_share_still_fills_the_ticket()
+    {
+        using var h = new Harness { Jenkins = new FakeJenkins { Error = new HttpRequestException("Connection refused") } };
+        Directory.CreateDirectory(Path.Combine(h.Dir, "share", "spedcdrms", "Rel_8.43.6.5", "Database"));
+        File.WriteAllText(Path.Combine(h.Dir, "share", "spedcdrms", "Rel_8.43.6.5", "Database", "010_share.sql"), "");
+        h.Answer(Enter, Enter, "", "555-0100", "", Enter, Enter);
+
+        Assert.Equal(0, await Walkthrough.RunAsync(h.Options("spedcdrms")));
+
+        Assert.Contains("Jenkins unreachable — Connection refused", h.Output);
+        Assert.Contains("- 010_share.sql", File.ReadAllText(Path.Combine(h.Dir, "spedcdrms-test-Rel_8.43.6.5.md")));
     }
 
     [Fact]
