@@ -23,7 +23,7 @@ internal sealed class FakeJenkins : IJenkinsClient
     public string? JobForSlug { get; set; }
     public List<(string Job, Dictionary<string, string> Parameters)> Triggered { get; } = [];
     public List<string> WorkspaceJobsAsked { get; } = [];
-    public HttpRequestException? Error { get; set; }   // thrown by every call but the trigger
+    public HttpRequestException? Error { get; set; }   // thrown by the job lookup, workspace and poll calls
 
     public Task<List<string>> GetWorkspaceDeltaFilesAsync(string jobName, string releaseTag, CancellationToken ct = default)
     {
