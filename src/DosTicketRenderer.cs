@@ -162,7 +162,7 @@ internal static class DosTicketRenderer
     /// ArgumentException. The switch is the single place that ties each environment to an issue
     /// type, an id and a deployment-type label.
     /// </summary>
-    internal static (string issueType, string fieldIdCode, string envValue) MapEnv(string env) => env switch
+    internal static (string issueType, string issueTypeId, string envValue) MapEnv(string env) => env switch
     {
         "test"     => ("SCM Test Deployment",     "10158", "Database and DevOps"),
         "prod"     => ("SCM Production Deployment", "10159", "Database and Atos"),

@@ -51,7 +51,7 @@ internal sealed class JiraClient : IJiraTicketClient, IJiraStateClient
 
     private async Task<string?> LatestTagAsync(string slug, string env, CancellationToken ct)
     {
-        var issueTypeId = DosTicketRenderer.MapEnv(env).fieldIdCode;
+        var issueTypeId = DosTicketRenderer.MapEnv(env).issueTypeId;
         var jql = $"project = DOS AND issuetype = {issueTypeId} AND cf[11067] ~ \"{slug}\" ORDER BY created DESC";
         var result = await ClientHttp.GetJsonAsync(_http,
             $"{_baseUrl}/rest/api/3/search/jql?jql={Uri.EscapeDataString(jql)}&maxResults=1&fields=customfield_11220", ct);
