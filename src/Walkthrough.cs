@@ -131,8 +131,8 @@ internal static class Walkthrough
                     .HighlightStyle(new Style(Color.Cyan1))
                     .UseConverter(r =>
                     {
-                        appsConfig.Overrides.TryGetValue(r.Slug, out var ov2);
-                        var jira = ov2?.Jira is { } j ? $" Jira:{j}" : "";
+                        appsConfig.Overrides.TryGetValue(r.Slug, out var ov);
+                        var jira = ov?.Jira is { } j ? $" Jira:{j}" : "";
                         var stamp = r.UpdatedOn?.ToString("yyyy-MM-dd") ?? "?";
                         return $"{r.Slug,-28}{jira,-14}  updated {stamp}";
                     });
