@@ -82,7 +82,7 @@ internal static class ConnectivityErrors
     {
         // The walk starts at the outer exception itself and follows InnerException, because the
         // SocketException is usually nested one or more levels below the HttpRequestException.
-        for (var inner = ex as Exception; inner is not null; inner = inner.InnerException)
+        for (Exception? inner = ex; inner is not null; inner = inner.InnerException)
         {
             if (inner is SocketException { SocketErrorCode: SocketError.HostNotFound })
             {
@@ -99,7 +99,7 @@ internal static class ConnectivityErrors
 
     private static bool IsConnectionFailure(HttpRequestException ex)
     {
-        for (var inner = ex as Exception; inner is not null; inner = inner.InnerException)
+        for (Exception? inner = ex; inner is not null; inner = inner.InnerException)
         {
             // Only the first SocketException in the chain decides the result. A deeper one is
             // never examined, even if this one has a different error code.

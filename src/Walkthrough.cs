@@ -99,7 +99,7 @@ internal static class Walkthrough
                 var picked = repos.FirstOrDefault(r => string.Equals(r.Slug, slugArg, StringComparison.OrdinalIgnoreCase));
                 if (picked is null)
                 {
-                    console.MarkupLine($"[red]Unknown repo:[/] {Markup.Escape(slugArg!)}");
+                    console.MarkupLine($"[red]Unknown repo:[/] {Markup.Escape(slugArg)}");
                     console.MarkupLine("[grey]Run without arguments to pick from a list.[/]");
                     return 1;
                 }
@@ -126,7 +126,7 @@ internal static class Walkthrough
                 }
 
                 var prompt = new SelectionPrompt<BitbucketRepo>()
-                    .Title($"[yellow]Pick the app to deploy[/]  [grey](active in last 30 days)[/]")
+                    .Title("[yellow]Pick the app to deploy[/]  [grey](active in last 30 days)[/]")
                     .PageSize(15)
                     .HighlightStyle(new Style(Color.Cyan1))
                     .UseConverter(r =>
@@ -259,8 +259,7 @@ internal static class Walkthrough
                 .UseConverter(c => c.Label);
             tagPrompt.AddChoices(tagChoices);
 
-            TagChoice chosen;
-            chosen = console.Prompt(tagPrompt);
+            var chosen = console.Prompt(tagPrompt);
 
             ReleaseTag releaseTag;
             switch (chosen.Kind)
@@ -609,7 +608,7 @@ internal static class Walkthrough
     {
         if (!string.IsNullOrWhiteSpace(ov.JenkinsJob))
         {
-            return ov.JenkinsJob!;
+            return ov.JenkinsJob;
         }
 
         if (!string.IsNullOrWhiteSpace(ov.Jira))
