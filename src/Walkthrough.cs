@@ -739,11 +739,11 @@ internal static class Walkthrough
             for (var i = 0; i < maxPolls; i++)
             {
                 await Task.Delay(pollSeconds * 1000);
-                // The non-null assertion holds because a null build number returned earlier.
+                // buildNumber has a value here, because a null build number returned earlier.
                 JenkinsBuildStatus status;
                 try
                 {
-                    status = await jenkins.PollBuildStatusAsync(CreateTagJob, buildNumber!.Value);
+                    status = await jenkins.PollBuildStatusAsync(CreateTagJob, buildNumber.Value);
                 }
                 catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 {
