@@ -4,7 +4,7 @@ using YamlDotNet.Serialization.NamingConventions;
 namespace Tea.Deploy.Cli;
 
 // ─────────────────────────────────────────────────────────────────
-//  .tea-rel (release state)
+//  release/state.yaml (release state)
 //  Keys are env-based: test, prod, training
 // ─────────────────────────────────────────────────────────────────
 internal sealed class ReleaseState

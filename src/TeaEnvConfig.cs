@@ -7,7 +7,7 @@ using YamlDotNet.Serialization.NamingConventions;
 namespace Tea.Deploy.Cli;
 
 // ─────────────────────────────────────────────────────────────────
-//  .tea-env (env + auth)
+//  tea.env.json (env + auth)
 // ─────────────────────────────────────────────────────────────────
 internal sealed class TeaEnvConfig
 {

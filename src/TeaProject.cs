@@ -1,7 +1,7 @@
 namespace Tea.Deploy.Cli;
 
 // ─────────────────────────────────────────────────────────────────
-//  apps.yml override schema
+//  apps.yaml override schema
 // ─────────────────────────────────────────────────────────────────
 internal sealed class AppOverride
 {
